@@ -118,8 +118,8 @@ namespace WUAManager
         public String SusClientId = "0";
 
         /// <summary>
-        /// Carries no WUA attribute, so MakeSettings does not apply it; the factory timer uses its
-        /// own fixed two-minute interval.
+        /// Carries no WUA attribute, so MakeSettings does not apply it; the factory timer takes its
+        /// interval from it, in milliseconds, when the module starts.
         /// </summary>
         [ConfigurationItem]
         public Int32 WUATimerInterval = 2 * 60 * 1000;

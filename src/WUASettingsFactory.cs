@@ -41,7 +41,7 @@ namespace WUAManager
             // One-shot timer; RestoreRegistryTimer restarts it after each pass so passes never
             // overlap.
             _Timer.AutoReset = false;
-            _Timer.Interval = 2 * 60 * 1000;
+            _Timer.Interval = WUAConfigData.Instance.WUATimerInterval;
             _Timer.Elapsed += new ElapsedEventHandler(RestoreRegistryTimer);
         }
 
@@ -332,9 +332,10 @@ namespace WUAManager
                     {
                         if (configItem.RegKey != null)
                         { 
-                            // The registry value name is always the field name; the RegValueName
-                            // of the attribute is not used here.
-                            _SettingUpdates[fi.Name] = new WUASettingRegistry(fi, configItem.RegKey, fi.Name, fi.GetValue(WUAConfigData.Instance));
+                            // The registry value name is the attribute's RegValueName where it is
+                            // set, and the field name otherwise.
+                            String valueName = String.IsNullOrEmpty(configItem.RegValueName) ? fi.Name : configItem.RegValueName;
+                            _SettingUpdates[fi.Name] = new WUASettingRegistry(fi, configItem.RegKey, valueName, fi.GetValue(WUAConfigData.Instance));
                             break;
                         }
                         else if (!String.IsNullOrEmpty(configItem.WUAPropertyName))
