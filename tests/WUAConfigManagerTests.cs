@@ -64,6 +64,7 @@ namespace WUAManager.Tests
             Generate("wuserver=WUA", "usewuserver=1");
             Assert.Equal("False", Stored("WUAConfig.xml", "UseWUServer"));
 
+            // Back to the shared settings before a pass finds the changes above and restarts.
             ApplySettings();
         }
 
