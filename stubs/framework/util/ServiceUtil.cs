@@ -15,7 +15,7 @@ namespace dradaria.agent.framework.util
     {
         private static readonly ILog Logger = LogManager.GetLogger(typeof(ServiceUtil));
 
-        private static List<String> _StoppedServices = new List<String>();
+        private static HashSet<String> _StoppedServices = new HashSet<String>();
 
         public static Boolean IsRunning(String serviceName)
         {
