@@ -221,9 +221,10 @@ namespace WUAManager
                         {
                             serverName = serverName.Trim();
 
-                            // Add http:// if not given
+                            // Add http:// if neither http:// nor https:// is given
                             if (!serverName.Equals("WUA", StringComparison.OrdinalIgnoreCase) &&
-                                !serverName.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase))
+                                !serverName.StartsWith("http://", StringComparison.CurrentCultureIgnoreCase) &&
+                                !serverName.StartsWith("https://", StringComparison.CurrentCultureIgnoreCase))
                             {
                                 serverName = "http://" + serverName;
                             }

@@ -87,17 +87,22 @@ namespace WUAManager
             // them.
             Monitor.Enter(_SettingUpdates);
 
-            // Restore the WindowsUpdate registry keys to their un-customized state.
-            RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA_AU, @"UseWUServer");
-            RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA_AU, @"AuOptions");
-            RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA, @"WUServer");
-            RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA, @"WUStatusServer");
+            try
+            {
+                // Restore the WindowsUpdate registry keys to their un-customized state.
+                RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA_AU, @"UseWUServer");
+                RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA_AU, @"AuOptions");
+                RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA, @"WUServer");
+                RegistryUtil.DeleteRegistryValue(RegistryUtil.Hive.HKEY_LOCAL_MACHINE, RegKey_WUA, @"WUStatusServer");
 
-            SetWUAManaged(false);
-            // Clearing forces MakeSettings to rebuild the list on the next enable.
-            _SettingUpdates.Clear();
-
-            Monitor.Exit(_SettingUpdates);
+                SetWUAManaged(false);
+                // Clearing forces MakeSettings to rebuild the list on the next enable.
+                _SettingUpdates.Clear();
+            }
+            finally
+            {
+                Monitor.Exit(_SettingUpdates);
+            }
         }
 
         /// <summary>
@@ -157,86 +162,89 @@ namespace WUAManager
             if (!Monitor.TryEnter(_SettingUpdates))
                 return;
 
-            bool SettingIsChanged = false;
-            bool needsUpdate;
-            foreach (WUASetting setting in _SettingUpdates.Values)
+            try
             {
-                if (setting.Update(out needsUpdate))
+                bool SettingIsChanged = false;
+                bool needsUpdate;
+                foreach (WUASetting setting in _SettingUpdates.Values)
                 {
-                    if (needsUpdate)
-                        SettingIsChanged = true;
-
-                    if (Logger.IsDebugEnabled)
-                        Logger.DebugFormat("Property {0} with value {1} was set successfully (update needed : {2})", setting.Name, setting.LastValue, needsUpdate);
-                }
-                else
-                {
-                    if (Logger.IsErrorEnabled)
-                        Logger.Error(setting.LastErrorMsg);
-                }
-            }
-
-            Boolean targetingIsUpdated = TargetingUpdateRequired();
-            // Only raises SettingIsChanged, never clears a change found in the loop above.
-            if (targetingIsUpdated)
-                SettingIsChanged = targetingIsUpdated;
-
-            if(SettingIsChanged)
-            {
-                try
-                {
-                    // A failed API save is only logged and the service restart still goes ahead.
-                    IAUSettings.Save(); // This is WUA API
-                }
-                catch (Exception ex)
-                {
-                    Logger.Debug("Cannot save API settings : " + ex.Message);
-                }
-
-                Boolean allowToContinue = true;
-                String ErrorMessage = "";
-
-                try
-                {
-                    // The service is restarted only if it could be stopped; a start failure skips
-                    // WSUS registration and leaves WUAConfigUpdated unchanged.
-                    if (ServiceUtil.IsRunning("wuauserv"))
+                    if (setting.Update(out needsUpdate))
                     {
-                        ServiceUtil.StopService("wuauserv", true, TimeSpan.FromSeconds(1*60));
+                        if (needsUpdate)
+                            SettingIsChanged = true;
+
+                        if (Logger.IsDebugEnabled)
+                            Logger.DebugFormat("Property {0} with value {1} was set successfully (update needed : {2})", setting.Name, setting.LastValue, needsUpdate);
+                    }
+                    else
+                    {
+                        if (Logger.IsErrorEnabled)
+                            Logger.Error(setting.LastErrorMsg);
                     }
                 }
-                catch (Exception ex)
-                {
-                    ErrorMessage = "Cannot stop Automatic Updates service :" + ex.Message;
-                    allowToContinue = false;
-                }
 
-                if (allowToContinue)
-                { 
+                Boolean targetingIsUpdated = TargetingUpdateRequired();
+                // Only raises SettingIsChanged, never clears a change found in the loop above.
+                if (targetingIsUpdated)
+                    SettingIsChanged = targetingIsUpdated;
+
+                if(SettingIsChanged)
+                {
                     try
                     {
-                        ServiceUtil.StartService("wuauserv", true, TimeSpan.FromSeconds(1*60));
-                        ConnectToWSUS(); // Register with WSUS
-                        
-                        ApplianceConfig.Instance.WUAConfigUpdated = true;
-                        ApplianceConfig.Instance.Save();
-                        if (Logger.IsInfoEnabled)
-                            Logger.Info("WUA Settings are updated. ApplianceConfig.WUAConfigUpdated = True");
+                        // A failed API save is only logged and the service restart still goes ahead.
+                        IAUSettings.Save(); // This is WUA API
                     }
                     catch (Exception ex)
                     {
-                        ErrorMessage = "Cannot start Automatic Updates service :" + ex.Message;
+                        Logger.Debug("Cannot save API settings : " + ex.Message);
+                    }
+
+                    Boolean allowToContinue = true;
+                    String ErrorMessage = "";
+
+                    try
+                    {
+                        // The service is restarted only if it could be stopped; a start failure skips
+                        // WSUS registration and leaves WUAConfigUpdated unchanged.
+                        if (ServiceUtil.IsRunning("wuauserv"))
+                        {
+                            ServiceUtil.StopService("wuauserv", true, TimeSpan.FromSeconds(1*60));
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ErrorMessage = "Cannot stop Automatic Updates service :" + ex.Message;
                         allowToContinue = false;
-                    }                    
+                    }
+
+                    if (allowToContinue)
+                    { 
+                        try
+                        {
+                            ServiceUtil.StartService("wuauserv", true, TimeSpan.FromSeconds(1*60));
+                            ConnectToWSUS(); // Register with WSUS
+                        
+                            ApplianceConfig.Instance.WUAConfigUpdated = true;
+                            ApplianceConfig.Instance.Save();
+                            if (Logger.IsInfoEnabled)
+                                Logger.Info("WUA Settings are updated. ApplianceConfig.WUAConfigUpdated = True");
+                        }
+                        catch (Exception ex)
+                        {
+                            ErrorMessage = "Cannot start Automatic Updates service :" + ex.Message;
+                            allowToContinue = false;
+                        }                    
+                    }
+
+                    if ((!allowToContinue) && (Logger.IsErrorEnabled))
+                        Logger.ErrorFormat("Cannot apply WUA settings : {0}", ErrorMessage);
                 }
-
-                if ((!allowToContinue) && (Logger.IsErrorEnabled))
-                    Logger.ErrorFormat("Cannot apply WUA settings : {0}", ErrorMessage);
             }
-
-            // Not in a finally, so an exception thrown in this method would leave the lock held
-            // and block later passes.
-            Monitor.Exit(_SettingUpdates);
+            finally
+            {
+                Monitor.Exit(_SettingUpdates);
+            }
         }
 
         /// <summary>
@@ -309,8 +317,14 @@ namespace WUAManager
             if (!_doUpdates)
                 return;
 
-            UpdateSettings();
-            _Timer.Start();
+            try
+            {
+                UpdateSettings();
+            }
+            finally
+            {
+                _Timer.Start();
+            }
         }
 
         /// <summary>

@@ -64,6 +64,10 @@ namespace WUAManager.Tests
             Generate("wuserver=WUA", "usewuserver=1");
             Assert.Equal("False", Stored("WUAConfig.xml", "UseWUServer"));
 
+            // A server given with https:// keeps its scheme.
+            Generate("wuserver=https://wsus.example");
+            Assert.Equal("https://wsus.example", Stored("WUAConfig.xml", "WUServer"));
+
             // Back to the shared settings before a pass finds the changes above and restarts.
             ApplySettings();
         }
