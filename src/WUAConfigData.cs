@@ -38,83 +38,83 @@ namespace WUAManager
         private const string RebootRelaunchTimeoutEnabledStr = "rebootrelaunchtimeoutenabled";
 
         /// <summary>
-        /// Policy key for server and elevation settings; RK0_1 is its AU subkey and RK1 is outside
-        /// the policy tree.
+        /// Policy key for server and elevation settings; RegKey_WUA_AU is its AU subkey and
+        /// RegKey_WUClient is outside the policy tree.
         /// </summary>
-        private const String RK0 = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate";
-        private const String RK0_1 = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
-        private const String RK1 = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate";
+        private const String RegKey_WUA = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate";
+        private const String RegKey_WUA_AU = @"SOFTWARE\Policies\Microsoft\Windows\WindowsUpdate\AU";
+        private const String RegKey_WUClient = @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate";
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool AUPowerManagement = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int RescheduleWaitTime = 1;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int AUOptions = 2;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int ScheduledInstallDay = 0;
 
-        [WUAConfigurationItem(RegKey = RK0)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA)]
         public bool ElevateNonAdmins = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool EnableFeaturedSoftware = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool NoAUShutdownOption = true;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int DetectionFrequency = 22;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool NoAutoUpdate = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool AutoInstallMinorUpdates = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool RebootWarningTimeoutEnabled = false;
 
-        [WUAConfigurationItem(RegKey = RK0)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA)]
         public bool AcceptTrustedPublisherCerts = true;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int RebootWarningTimeout = 5;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool UseWUServer = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool RescheduleWaitTimeEnabled = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int RebootRelaunchTimeout = 10;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool NoAutoRebootWithLoggedOnUsers = true;
 
-        [WUAConfigurationItem(RegKey = RK0)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA)]
         public String WUServer = "";
 
-        [WUAConfigurationItem(RegKey = RK0)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA)]
         public String WUStatusServer = "";
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool DetectionFrequencyEnabled = false;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public int ScheduledInstallTime = 0;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool NoAUAsDefaultShutdownOption = true;
 
-        [WUAConfigurationItem(RegKey = RK0_1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUA_AU)]
         public bool RebootRelaunchTimeoutEnabled = false;
 
-        [WUAConfigurationItem(RegKey = RK1)]
+        [WUAConfigurationItem(RegKey = RegKey_WUClient)]
         public String SusClientId = "0";
 
         /// <summary>
