@@ -111,14 +111,14 @@ namespace WUAManager
         /// </summary>
         public void EnableNManaged()
         {
-            Boolean prevDisabled = IsPatchManagementEnabled();
-            if(!prevDisabled || (prevDisabled && (_SettingUpdates.Count == 0)))
+            Boolean prevEnabled = IsPatchManagementEnabled();
+            if(!prevEnabled || (prevEnabled && (_SettingUpdates.Count == 0)))
                 Logger.Info("Patch management is being enabled on this device");
 
             if(_SettingUpdates.Count == 0)
                 MakeSettings();
 
-            if(!prevDisabled)
+            if(!prevEnabled)
                 SetWUAManaged(true);
 
             Start();
