@@ -294,7 +294,7 @@ namespace WUAManager
             {
                 int v = 0;
                 if (int.TryParse(value, out v))
-                    return v != 0 ? true : false;
+                    return v != 0;
                 else
                     return currentvalue;
             }

@@ -16,7 +16,7 @@ namespace WUAManager
     /// </summary>
     internal class WUASettingsFactory
     {
-        public static dradaria.agent.framework.AgentLog Logger = new dradaria.agent.framework.AgentLog(log4net.LogManager.GetLogger(typeof(WUASettingsFactory)));
+        public static AgentLog Logger = new AgentLog(log4net.LogManager.GetLogger(typeof(WUASettingsFactory)));
 
         private static WUASettingsFactory _Instance = new WUASettingsFactory();
 
